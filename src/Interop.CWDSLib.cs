@@ -213,6 +213,40 @@ namespace CWDSLib
             Finalize();
             GC.SuppressFinalize(this);
         }
+
+        /// <summary>
+        /// Unadvises every sink still in the list by its cookie, then releases the connection point
+        /// as the last remove does. A provider that never found its connection point has nothing to do.
+        /// </summary>
+        public void Finalize()
+        {
+            Monitor.Enter(this);
+            try
+            {
+                if (m_ConnectionPoint != null)
+                {
+                    int count = m_aEventSinkHelpers.Count;
+                    int num = 0;
+                    if (0 < count)
+                    {
+                        do
+                        {
+                            _INIDSCtlEvents_SinkHelper _INIDSCtlEvents_SinkHelper = (_INIDSCtlEvents_SinkHelper)m_aEventSinkHelpers[num];
+                            m_ConnectionPoint.Unadvise(_INIDSCtlEvents_SinkHelper.m_dwCookie);
+                            num++;
+                        }
+                        while (num < count);
+                    }
+                    Marshal.ReleaseComObject(m_ConnectionPoint);
+                    m_ConnectionPoint = null;
+                    m_aEventSinkHelpers = null;
+                }
+            }
+            finally
+            {
+                Monitor.Exit(this);
+            }
+        }
     }
     /// <summary>
     /// Values combine bits: read 2, write 4, auto-update adds 1, buffered adds 8. For example, 7 =
@@ -418,6 +452,10 @@ namespace CWDSLib
 
         [DispId(21)]
         public virtual extern bool SyncRead([In] int Timeout);
+
+        public virtual extern event _INIDSCtlEvents_OnDataUpdatedEventHandler OnDataUpdated;
+
+        public virtual extern event _INIDSCtlEvents_OnStatusUpdatedEventHandler OnStatusUpdated;
     }
 
     /// <summary>
@@ -479,6 +517,19 @@ namespace CWDSLib
     public delegate void _INIDSCtlEvents_OnDataUpdatedEventHandler([MarshalAs(UnmanagedType.Interface)] CWData Data);
     [ComVisible(false)]
     public delegate void _INIDSCtlEvents_OnStatusUpdatedEventHandler(int Status, int Error, [MarshalAs(UnmanagedType.BStr)] string Message);
+
+    /// <summary>
+    /// The managed events of the control. Adding a handler to a COM object makes the runtime create
+    /// the provider named here, with the COM object as its container.
+    /// </summary>
+    [ComEventInterface(typeof(_INIDSCtlEvents), typeof(_INIDSCtlEvents_EventProvider))]
+    [ComVisible(false)]
+    public interface _INIDSCtlEvents_Event
+    {
+        event _INIDSCtlEvents_OnDataUpdatedEventHandler OnDataUpdated;
+
+        event _INIDSCtlEvents_OnStatusUpdatedEventHandler OnStatusUpdated;
+    }
 
     /// <summary>
     /// Pure dispatch interface: callbacks arrive by DispId, so 1 and 2 must stay paired with these
