@@ -56,7 +56,7 @@ namespace CWDSLib
             // Runs lazily on the first add after construction or after the last remove. It looks
             // up the connection point and starts an empty sink list.
             System.Runtime.InteropServices.ComTypes.IConnectionPoint result = null;
-            Guid varId = new Guid(new byte[] { 228, 15, 193, 167, 252, 227, 208, 17, 128, 232, 0, 160, 36, 84, 49, 10 });
+            Guid varId = typeof(_INIDSCtlEvents).GUID;
             m_ConnectionPointContainer.FindConnectionPoint(ref varId, out result);
             m_ConnectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint)result;
             m_aEventSinkHelpers = new System.Collections.ArrayList();
