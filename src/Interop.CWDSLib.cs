@@ -55,10 +55,8 @@ namespace CWDSLib
         {
             // Runs lazily on the first add after construction or after the last remove. It looks
             // up the connection point and starts an empty sink list.
-            System.Runtime.InteropServices.ComTypes.IConnectionPoint result = null;
             Guid varId = typeof(_INIDSCtlEvents).GUID;
-            m_ConnectionPointContainer.FindConnectionPoint(ref varId, out result);
-            m_ConnectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint)result;
+            m_ConnectionPointContainer.FindConnectionPoint(ref varId, out m_ConnectionPoint);
             m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
