@@ -75,14 +75,14 @@ namespace CWDSLib
                     }
                     // Each handler gets its own sink and its own Advise, so one COM connection
                     // exists per subscribed delegate.
-                    _INIDSCtlEvents_SinkHelper _INIDSCtlEvents_SinkHelper = new _INIDSCtlEvents_SinkHelper();
+                    _INIDSCtlEvents_SinkHelper sinkHelper = new _INIDSCtlEvents_SinkHelper();
                     int pdwCookie = 0;
-                    m_ConnectionPoint.Advise(_INIDSCtlEvents_SinkHelper, out pdwCookie);
+                    m_ConnectionPoint.Advise(sinkHelper, out pdwCookie);
                     // The cookie is the only way to Unadvise this sink later, so it is stored
                     // before the sink enters the list.
-                    _INIDSCtlEvents_SinkHelper.m_dwCookie = pdwCookie;
-                    _INIDSCtlEvents_SinkHelper.m_OnDataUpdatedDelegate = value;
-                    m_aEventSinkHelpers.Add(_INIDSCtlEvents_SinkHelper);
+                    sinkHelper.m_dwCookie = pdwCookie;
+                    sinkHelper.m_OnDataUpdatedDelegate = value;
+                    m_aEventSinkHelpers.Add(sinkHelper);
                 }
                 finally
                 {
@@ -99,7 +99,7 @@ namespace CWDSLib
                     if (m_aEventSinkHelpers != null)
                     {
                         int count = m_aEventSinkHelpers.Count;
-                        int num = 0;
+                        int index = 0;
                         if (0 < count)
                         {
                             do
@@ -108,11 +108,11 @@ namespace CWDSLib
                                 // handler added twice needs two removes. Breaking right after
                                 // RemoveAt keeps the shifted indices and the stale count from
                                 // being used.
-                                _INIDSCtlEvents_SinkHelper _INIDSCtlEvents_SinkHelper = (_INIDSCtlEvents_SinkHelper)m_aEventSinkHelpers[num];
-                                if (_INIDSCtlEvents_SinkHelper.m_OnDataUpdatedDelegate != null && _INIDSCtlEvents_SinkHelper.m_OnDataUpdatedDelegate.Equals(value))
+                                _INIDSCtlEvents_SinkHelper sinkHelper = (_INIDSCtlEvents_SinkHelper)m_aEventSinkHelpers[index];
+                                if (sinkHelper.m_OnDataUpdatedDelegate != null && sinkHelper.m_OnDataUpdatedDelegate.Equals(value))
                                 {
-                                    m_aEventSinkHelpers.RemoveAt(num);
-                                    m_ConnectionPoint.Unadvise(_INIDSCtlEvents_SinkHelper.m_dwCookie);
+                                    m_aEventSinkHelpers.RemoveAt(index);
+                                    m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
                                     // count was taken before RemoveAt, so count <= 1 means the
                                     // list is now empty. The connection point is released and both
                                     // fields are nulled so the next add runs Init again.
@@ -124,9 +124,9 @@ namespace CWDSLib
                                     }
                                     break;
                                 }
-                                num++;
+                                index++;
                             }
-                            while (num < count);
+                            while (index < count);
                         }
                     }
                 }
@@ -148,12 +148,12 @@ namespace CWDSLib
                     {
                         Init();
                     }
-                    _INIDSCtlEvents_SinkHelper _INIDSCtlEvents_SinkHelper = new _INIDSCtlEvents_SinkHelper();
+                    _INIDSCtlEvents_SinkHelper sinkHelper = new _INIDSCtlEvents_SinkHelper();
                     int pdwCookie = 0;
-                    m_ConnectionPoint.Advise(_INIDSCtlEvents_SinkHelper, out pdwCookie);
-                    _INIDSCtlEvents_SinkHelper.m_dwCookie = pdwCookie;
-                    _INIDSCtlEvents_SinkHelper.m_OnStatusUpdatedDelegate = value;
-                    m_aEventSinkHelpers.Add(_INIDSCtlEvents_SinkHelper);
+                    m_ConnectionPoint.Advise(sinkHelper, out pdwCookie);
+                    sinkHelper.m_dwCookie = pdwCookie;
+                    sinkHelper.m_OnStatusUpdatedDelegate = value;
+                    m_aEventSinkHelpers.Add(sinkHelper);
                 }
                 finally
                 {
@@ -168,18 +168,18 @@ namespace CWDSLib
                     if (m_aEventSinkHelpers != null)
                     {
                         int count = m_aEventSinkHelpers.Count;
-                        int num = 0;
+                        int index = 0;
                         if (0 < count)
                         {
                             do
                             {
-                                _INIDSCtlEvents_SinkHelper _INIDSCtlEvents_SinkHelper = (_INIDSCtlEvents_SinkHelper)m_aEventSinkHelpers[num];
+                                _INIDSCtlEvents_SinkHelper sinkHelper = (_INIDSCtlEvents_SinkHelper)m_aEventSinkHelpers[index];
                                 // A sink made for the data event has a null status delegate, so it
                                 // is skipped here.
-                                if (_INIDSCtlEvents_SinkHelper.m_OnStatusUpdatedDelegate != null && _INIDSCtlEvents_SinkHelper.m_OnStatusUpdatedDelegate.Equals(value))
+                                if (sinkHelper.m_OnStatusUpdatedDelegate != null && sinkHelper.m_OnStatusUpdatedDelegate.Equals(value))
                                 {
-                                    m_aEventSinkHelpers.RemoveAt(num);
-                                    m_ConnectionPoint.Unadvise(_INIDSCtlEvents_SinkHelper.m_dwCookie);
+                                    m_aEventSinkHelpers.RemoveAt(index);
+                                    m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
                                     if (count <= 1)
                                     {
                                         Marshal.ReleaseComObject(m_ConnectionPoint);
@@ -188,9 +188,9 @@ namespace CWDSLib
                                     }
                                     break;
                                 }
-                                num++;
+                                index++;
                             }
-                            while (num < count);
+                            while (index < count);
                         }
                     }
                 }
@@ -224,16 +224,16 @@ namespace CWDSLib
                 if (m_ConnectionPoint != null)
                 {
                     int count = m_aEventSinkHelpers.Count;
-                    int num = 0;
+                    int index = 0;
                     if (0 < count)
                     {
                         do
                         {
-                            _INIDSCtlEvents_SinkHelper _INIDSCtlEvents_SinkHelper = (_INIDSCtlEvents_SinkHelper)m_aEventSinkHelpers[num];
-                            m_ConnectionPoint.Unadvise(_INIDSCtlEvents_SinkHelper.m_dwCookie);
-                            num++;
+                            _INIDSCtlEvents_SinkHelper sinkHelper = (_INIDSCtlEvents_SinkHelper)m_aEventSinkHelpers[index];
+                            m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                            index++;
                         }
-                        while (num < count);
+                        while (index < count);
                     }
                     Marshal.ReleaseComObject(m_ConnectionPoint);
                     m_ConnectionPoint = null;
