@@ -25,7 +25,6 @@ namespace CWDSLib
             if (m_OnDataUpdatedDelegate != null)
             {
                 m_OnDataUpdatedDelegate(data);
-                return;
             }
         }
 
@@ -34,7 +33,6 @@ namespace CWDSLib
             if (m_OnStatusUpdatedDelegate != null)
             {
                 m_OnStatusUpdatedDelegate(status, error, message);
-                return;
             }
         }
 
@@ -45,7 +43,7 @@ namespace CWDSLib
             m_OnStatusUpdatedDelegate = null;
         }
     }
-    internal sealed partial class _INIDSCtlEvents_EventProvider : _INIDSCtlEvents_Event, IDisposable
+    internal sealed class _INIDSCtlEvents_EventProvider : _INIDSCtlEvents_Event, IDisposable
     {
         private System.Runtime.InteropServices.ComTypes.IConnectionPointContainer m_ConnectionPointContainer;
         private System.Collections.ArrayList m_aEventSinkHelpers;
@@ -406,7 +404,7 @@ namespace CWDSLib
     [TypeLibType(TypeLibTypeFlags.FCanCreate | TypeLibTypeFlags.FLicensed | TypeLibTypeFlags.FControl)]
     [ClassInterface(ClassInterfaceType.None)]
     [ComSourceInterfaces("CWDSLib._INIDSCtlEvents\0\0")]
-    public partial class CWDataSocketClass : INIDSCtl, CWDataSocket, _INIDSCtlEvents_Event
+    public class CWDataSocketClass : INIDSCtl, CWDataSocket, _INIDSCtlEvents_Event
     {
         /// <summary>
         /// These DispIds must match INIDSCtl, which the class implements through the same COM
